@@ -5,7 +5,7 @@ using System.Windows.Controls;
 
 namespace EdgeManager
 {
-    public enum DialogKind { Info, Success, Warning, Danger, Question }
+    public enum DialogKind { Info, Success, Warning, Danger, Question, Error = Danger }
 
     // ---------- Fenêtre de notification (interception des ouvertures) ----------
     public sealed class RedirectDecision
