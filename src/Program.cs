@@ -13,6 +13,7 @@ namespace EdgeManager
         {
             if (Environment.CommandLine.IndexOf("--edge-redirect", StringComparison.OrdinalIgnoreCase) >= 0)
                 return Redirector.Run(Environment.CommandLine);
+            if (args.Length > 0) return CommandLine.Run(args);
             return Gui.Run();
         }
     }
