@@ -56,12 +56,13 @@ namespace EdgeManager
                 case RedirectKind.Silent:
                     return 0;
                 case RedirectKind.OpenUrl:
-                    // The guard is set before the default browser is started and is inherited by
-                    // it; if that launch ends up back here with the variable set to "1", a notice
-                    // is shown instead of starting the same redirect again.
-                    if (Environment.GetEnvironmentVariable(LoopGuard) == "1" || DefaultBrowser.IsEdge())
+                    // The guard holds the target and is inherited by the default browser started
+                    // below; if that launch ends up back here with the same target, a notice is
+                    // shown instead of starting the same redirect again. Other links it hands on
+                    // later are still opened.
+                    if (Environment.GetEnvironmentVariable(LoopGuard) == decision.Target || DefaultBrowser.IsEdge())
                         return ShowNotice(NoticeType.EdgeIsDefault, decision.Target);
-                    Environment.SetEnvironmentVariable(LoopGuard, "1");
+                    Environment.SetEnvironmentVariable(LoopGuard, decision.Target);
                     try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(decision.Target) { UseShellExecute = true }); return 0; }
                     catch { return ShowNotice(NoticeType.EdgeIsDefault, decision.Target); }
                 case RedirectKind.OpenWith:
@@ -133,9 +134,11 @@ namespace EdgeManager
             if (target.StartsWith("microsoft-edge:", StringComparison.OrdinalIgnoreCase))
             {
                 var inner = target.Substring("microsoft-edge:".Length).TrimStart('/');
-                // A query or "url=" part carries the real target; an escaped "http%3A…" is a bare
-                // encoded URL and is only unescaped.
-                if (inner.StartsWith("?") || inner.IndexOf("url=", StringComparison.OrdinalIgnoreCase) >= 0)
+                // A query or "url=" part carries the real target, unless the text is itself an
+                // http(s) URL whose own parameters hold "url=" (returnurl, redirect_url…); an
+                // escaped "http%3A…" is a bare encoded URL and is only unescaped.
+                var direct = inner.StartsWith("http:", StringComparison.OrdinalIgnoreCase) || inner.StartsWith("https:", StringComparison.OrdinalIgnoreCase);
+                if (inner.StartsWith("?") || (!direct && inner.IndexOf("url=", StringComparison.OrdinalIgnoreCase) >= 0))
                     inner = QueryValue(inner.TrimStart('?'), "url");
                 else if (inner.StartsWith("http%3A", StringComparison.OrdinalIgnoreCase) || inner.StartsWith("https%3A", StringComparison.OrdinalIgnoreCase))
                     inner = SafeUnescape(inner);
