@@ -55,7 +55,7 @@ namespace EdgeManager.Tests
             var src = Src();
             var errors = new List<string>();
             // Chaque fichier de code charge une fenêtre par Res.Xaml et y cherche ses éléments.
-            var windows = new[] { "MainController.cs", "Dialogs.cs", "MainWindow.xaml.cs" }.Select(f => File.ReadAllText(Path.Combine(src, f)))
+            var windows = new[] { "MainController.cs", "Dialogs.cs", "Redirector.cs" }.Select(f => File.ReadAllText(Path.Combine(src, f)))
                 .ToDictionary(c => Regex.Match(c, @"Res\.Xaml\(""(\w+\.xaml)""\)").Groups[1].Value);
             Assert.Equal(new[] { "Dialog.xaml", "MainWindow.xaml", "Notice.xaml" }, windows.Keys.OrderBy(k => k));
             var xaml = windows.Keys.ToDictionary(n => n, Load);
