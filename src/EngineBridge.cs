@@ -1,7 +1,4 @@
 using System;
-using System.Linq;
-using System.Management.Automation;
-using System.Management.Automation.Runspaces;
 
 namespace EdgeManager
 {
