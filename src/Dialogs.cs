@@ -43,7 +43,7 @@ namespace EdgeManager
             else { w.WindowStartupLocation = WindowStartupLocation.CenterScreen; w.ShowInTaskbar = true; }
 
             // Icône
-            var icon = (System.Windows.Controls.Border)w.FindName("DlgIconBg");
+            var icon = (Border)w.FindName("DlgIconBg");
             // The names looked up here must exist in Dialog.xaml or the casts and property sets
             // below throw.
             var iconText = (TextBlock)w.FindName("DlgIcon");

@@ -232,7 +232,7 @@ namespace EdgeManager
             {
                 // Each tool row Grid carries its own button in Tag (set in AddToolRow), so access
                 // state can be updated without searching the visual tree.
-                Button b = (child as FrameworkElement) == null ? null : ((FrameworkElement)child).Tag as Button;
+                Button b = (child as FrameworkElement)?.Tag as Button;
                 // In read-only mode only buttons tagged "ro" stay enabled; those are the tools
                 // that do not modify the machine.
                 if (b != null) { b.IsEnabled = !Busy && (!ReadOnly || "ro".Equals(b.Tag)); }

@@ -290,10 +290,10 @@ namespace EdgeManager
         {
             var w = (Window)Res.Xaml("Notice.xaml");
             try { w.Icon = Res.Icon(); } catch { }
-            var titleText = ((TextBlock)w.FindName("NoticeTitle"));
-            var textBlock = ((TextBlock)w.FindName("NoticeText"));
-            var urlText = ((TextBlock)w.FindName("NoticeUrl"));
-            var buttons = ((StackPanel)w.FindName("NoticeButtons"));
+            var titleText = (TextBlock)w.FindName("NoticeTitle");
+            var textBlock = (TextBlock)w.FindName("NoticeText");
+            var urlText = (TextBlock)w.FindName("NoticeUrl");
+            var buttons = (StackPanel)w.FindName("NoticeButtons");
             ((Button)w.FindName("NoticeClose")).Click += (s, e) => w.Close();
 
             switch (type)
@@ -304,7 +304,7 @@ namespace EdgeManager
                     if (!string.IsNullOrEmpty(url))
                     {
                         urlText.Text = url; urlText.Visibility = Visibility.Visible;
-                        Add(buttons, "Copier le lien", "SecondaryButton", () => { try { System.Windows.Clipboard.SetText(url); } catch { } });
+                        Add(buttons, "Copier le lien", "SecondaryButton", () => { try { Clipboard.SetText(url); } catch { } });
                     }
                     Add(buttons, "Choisir un navigateur", "PrimaryButton", () => Native.OpenUrl("ms-settings:defaultapps"));
                     break;
