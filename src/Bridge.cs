@@ -208,7 +208,7 @@ namespace EdgeManager
             s.EdgeProcesses = PSX.Int(o, "EdgeProcesses");
             // If a nested object is missing, its fields come out as "" or false rather than
             // throwing.
-            var env = PSX.Obj(o, "Edge"); s.EdgeInstalled = PSX.Bool(env, "Installed"); s.EdgeVersion = PSX.Str(env, "Version"); s.EdgeChannels = PSX.Str(env, "Channels");
+            var edge = PSX.Obj(o, "Edge"); s.EdgeInstalled = PSX.Bool(edge, "Installed"); s.EdgeVersion = PSX.Str(edge, "Version"); s.EdgeChannels = PSX.Str(edge, "Channels");
             var wv = PSX.Obj(o, "WebView2"); s.WebView2Installed = PSX.Bool(wv, "Installed"); s.WebView2Version = PSX.Str(wv, "Version");
             var db = PSX.Obj(o, "DefaultBrowser"); s.DefaultBrowserName = PSX.Str(db, "Name"); s.DefaultBrowserProgId = PSX.Str(db, "ProgId"); s.DefaultIsEdge = PSX.Bool(db, "IsEdge");
             foreach (var item in PSX.Items(o, "Modules"))

@@ -614,9 +614,9 @@ namespace EdgeManager
             TileEdgeSub.Text = Status.EdgeInstalled ? "Canal " + Status.EdgeChannels : "Aucune installation détectée";
             // WebView2 updates count as suspended when either the Tasks or the Services module is
             // applied, the same rule as the warning in DoDisable.
-            bool wvWork = Status.Module("Tasks").IsApplied || Status.Module("Services").IsApplied;
+            bool wvSuspended = Status.Module("Tasks").IsApplied || Status.Module("Services").IsApplied;
             TileWvValue.Text = Status.WebView2Installed ? Status.WebView2Version : "Absent";
-            TileWvSub.Text = !Status.WebView2Installed ? "Requis par Teams, Outlook, Widgets…" : wvWork ? "Mises à jour suspendues (strict)" : "Mises à jour actives";
+            TileWvSub.Text = !Status.WebView2Installed ? "Requis par Teams, Outlook, Widgets…" : wvSuspended ? "Mises à jour suspendues (strict)" : "Mises à jour actives";
             TileBrowserValue.Text = string.IsNullOrEmpty(Status.DefaultBrowserName) ? "Non défini" : Status.DefaultBrowserName;
             TileBrowserSub.Text = Status.DefaultIsEdge ? "À changer avant la désactivation" : (Status.BlockMode == "Redirect" ? "Reçoit les liens destinés à Edge" : "Ouvre les liens de Windows");
             TileBrowserValue.SetResourceReference(TextBlock.ForegroundProperty, Status.DefaultIsEdge ? "Warning" : "Text");

@@ -89,10 +89,10 @@ namespace EdgeManager
         public static RedirectDecision Resolve(string commandLine, string searchEngine)
         {
             var line = commandLine ?? "";
-            var native = line.IndexOf("--edge-redirect", StringComparison.OrdinalIgnoreCase);
+            var redirectIndex = line.IndexOf("--edge-redirect", StringComparison.OrdinalIgnoreCase);
             // Only the text after "--edge-redirect" is kept, so an argument prefix is dropped and
             // only what follows is parsed.
-            if (native >= 0) line = line.Substring(native + "--edge-redirect".Length);
+            if (redirectIndex >= 0) line = line.Substring(redirectIndex + "--edge-redirect".Length);
             line = line.Trim();
             // retirer le chemin de msedge.exe du début
             string first, rest;
