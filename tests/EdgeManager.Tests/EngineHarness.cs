@@ -138,7 +138,7 @@ namespace EdgeManager.Tests
             return rs;
         }
 
-        private static string RepoRoot()
+        public static string RepoRoot()
         {
             var d = new DirectoryInfo(AppContext.BaseDirectory);
             while (!File.Exists(Path.Combine(d.FullName, "src", "EdgeManager.csproj"))) d = d.Parent;

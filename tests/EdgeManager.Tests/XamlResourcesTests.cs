@@ -39,20 +39,13 @@ namespace EdgeManager.Tests
             }
         }
 
-        private static string Src()
-        {
-            var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "src", "EdgeManager.csproj"))) dir = dir.Parent;
-            return Path.Combine(dir.FullName, "src");
-        }
-
         private static HashSet<string> Keys(XDocument d) =>
             new HashSet<string>(d.Root.Elements().Select(e => (string)e.Attribute(X + "Key")).Where(k => k != null));
 
         [Fact]
         public void Every_name_and_resource_key_the_code_asks_for_is_in_the_xaml()
         {
-            var src = Src();
+            var src = Path.Combine(StandIn.RepoRoot(), "src");
             var errors = new List<string>();
             // Chaque fichier de code charge une fenêtre par Res.Xaml et y cherche ses éléments.
             var windows = new[] { "MainController.cs", "Dialogs.cs", "Redirector.cs" }.Select(f => File.ReadAllText(Path.Combine(src, f)))
